@@ -32,7 +32,7 @@ internal static class ApplicationUpdate
     {
         if(!studio)return;
         var path=Storage.Under(Dir(root,id),"studio.request");
-        Storage.Atomic(path,new b<bool>(true));
+        Storage.Atomic(path,true);
     }
     /// <summary>
     /// Studio is requested if either the original intent or a later merged request file says so. A
@@ -511,7 +511,7 @@ internal static class ApplicationUpdate
         if(t.RollbackKey is null)throw new IOException("Snapshot assente.");
         await ReleaseSafety.RestoreSnapshot(root,t.RollbackKey,ApplicationBuild.Load());
     }
-    public static async Task<(bool studio,bool open)> Resume(string root,string id)
+    public static async Task<(bool Studio,bool Visible)> Resume(string root,string id)
     {
         var t=ReadTransaction(root,id);
         // Resume is accepted only for a launch started by the worker during validating or
@@ -547,9 +547,9 @@ internal static class ApplicationUpdate
     }
     public static void ValidationFailed(string root,string id)
     {
-        Storage.Atomic(Storage.Under(Dir(root,id),"validation-failed.json"),new d<bool>(true));
+        Storage.Atomic(Storage.Under(Dir(root,id),"validation-failed.json"),true);
     }
-    public static async Task<string> ManualRecovery(string root,bool studio,bool previous,CancellationToken ct)
+    public static async Task<string> ManualRecovery(string root,bool studio,bool previous=true,CancellationToken ct=default)
     {
         if(Interrupted(root)is not null)throw new IOException("Recupero già pendente.");
         var s=ReleaseSafety.State(root);

@@ -18,3 +18,9 @@ internal record Journal(string Id, List<string> Targets);
 /// Pairing the process id with its start ticks keeps a reused id from matching a different process.
 /// </summary>
 internal record EngineIdentity(int Pid, long StartTicks);
+/// <summary>
+/// Written next to an extracted component: the archive hash, the transaction that wrote it and the
+/// SHA-256 of every file it installed, keyed by relative path.
+/// </summary>
+internal record Receipt(string Hash, string Transaction, Dictionary<string, string> Files);
+internal record Update(string State, int Percent, string Message);

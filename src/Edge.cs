@@ -109,9 +109,13 @@ internal static class WindowsIntegration
         }
         return uri.Host;
     }
+    /// <summary>
+    /// The folder that Launcher/setup-installation.json names when setup was given a local source.
+    /// </summary>
     public static string? LocalSource(string root)
     {
-        return null;
+        var source = Storage.Read<Source>(Storage.Under(root, "Launcher/setup-installation.json"));
+        return source is { Mode: "local" } && Directory.Exists(source.Path) ? source.Path : null;
     }
     public static async Task Cleanup(string root)
     {

@@ -60,7 +60,7 @@ internal record BuildIdentity(string Raw, string Version, string LauncherHash, l
 	}
 	public static bool HashValid(string s) => System.Text.RegularExpressions.Regex.IsMatch(s, "^[a-f0-9]{64}$");
 	public static BuildIdentity Load(string directory, ApplicationBuild config) => Read(File.ReadAllText(Storage.Under(directory, "application-identity.json")), config);
-	public async Task Verify(string executable, CancellationToken ct) {
+	public async Task Verify(string executable, CancellationToken ct = default) {
 		// Size is compared first so a mismatched file fails without hashing it.
 		if (new FileInfo(executable).Length != LauncherSize || await Storage.Hash(executable, null, ct) != LauncherHash) throw new InvalidDataException("File applicazione non corrispondente alla release firmata.");
 		var info = FileVersionInfo.GetVersionInfo(executable);

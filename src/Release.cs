@@ -15,7 +15,7 @@ using Org.BouncyCastle.Crypto.Signers;
 namespace VelveVio;
 
 internal record ApplicationBuild(string Channel, string ManifestUrl, string PublicKey) {
-	internal const string TestKey = "7kGNX58Ltk+UIgyNzW8mrSlhvhTRXYrIagY/0XLfoCg=";
+	internal const string TestKey = "vCJc97Yoasr8FKheMjfwqRgZ+RrF4h/xxJV2H/0QyRM=";
 	public static string Version => typeof(ApplicationBuild).Assembly.GetName().Version is {} v
 		? $"{v.Major}.{v.Minor}.{v.Build}" : "0.0.0";
 	public static ApplicationBuild? Load() {

@@ -40,7 +40,7 @@ internal sealed class Release
         // whitespace and key order in the file do not affect verification.
         using(var w=new Utf8JsonWriter(canonical))Canonical(w,payload);
         var verifier=new Ed25519Signer();
-        verifier.Init(false,new Ed25519PublicKeyParameters(Convert.FromBase64String("7kGNX58Ltk+UIgyNzW8mrSlhvhTRXYrIagY/0XLfoCg="),0));
+        verifier.Init(false,new Ed25519PublicKeyParameters(Convert.FromBase64String("vCJc97Yoasr8FKheMjfwqRgZ+RrF4h/xxJV2H/0QyRM="),0));
         var bytes=canonical.ToArray();
         verifier.BlockUpdate(bytes,0,bytes.Length);
         // Verification happens before any payload field is trusted; the schema, version and
