@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 
 namespace VelveVio;
@@ -19,7 +20,7 @@ internal sealed class DeviceAccount(string root)
         {
             try{await host.Health(engine,ct,false);}catch(Exception e)when(e is not OperationCanceledException||!ct.IsCancellationRequested){throw new IOException("ENGINE_NOT_READY");}
         }
-        using var answer=await EngineHost.Client.PostAsJsonAsync($"http://127.0.0.1:{EngineHost.Port}/{route}",request,ct);
+        using var answer=await EngineHost.Client.PostAsync($"http://127.0.0.1:{EngineHost.Port}/{route}",new StringContent(request.GetRawText(),Encoding.UTF8,"application/json"),ct);
         var body=await answer.Content.ReadFromJsonAsync<JsonElement>(ct);
         if(!answer.IsSuccessStatusCode)throw new IOException(body.TryGetProperty("error",out var code)?code.GetString():"DEVICE_REQUEST_FAILED");
         return body;

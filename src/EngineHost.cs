@@ -31,7 +31,7 @@ internal sealed class EngineHost(string root)
         if(fault)throw new IOException("Controllo engine non superato.");
         await Health(process,limit.Token);
     }
-    static void Pump(StreamReader output,string path)=>_=Task.Run(async()=>{await using var log=new FileStream(path,FileMode.Append,FileAccess.Write,FileShare.ReadWrite|FileShare.Delete);await output.BaseStream.CopyToAsync(log);});
+    static void Pump(StreamReader output,string path)=>_=Task.Run(async()=>{await using var log=new FileStream(path,FileMode.Append,FileAccess.Write,FileShare.ReadWrite|FileShare.Delete,1);await output.BaseStream.CopyToAsync(log);});
     /// <summary>
     /// The recorded engine, when a live process still carries both its id and its start ticks.
     /// </summary>
