@@ -8,7 +8,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 B=$PWD/build
-export WINEDEBUG=-all WINEPREFIX=${WINEPREFIX:-$B/wine} DOTNET_CLI_TELEMETRY_OPTOUT=1 TELTEDOR_BROWSER_LOG=$B/browser.log
+export WINEDEBUG=-all WINEPREFIX=${WINEPREFIX:-$B/wine} DOTNET_CLI_TELEMETRY_OPTOUT=1 TELTEDOR_BROWSER_LOG=$B/browser.log TELTEDOR_BUILD=Z:${B//\//\\}
 mode=${1:-start}; shift || true
 # Every Wine process of a run shares one display: Wine's desktop keeps the display of the first one.
 [ -n "${DISPLAY:-}" ] || exec xvfb-run -a -s '-screen 0 1280x1024x24' "$0" "$mode" "$@"
@@ -52,9 +52,9 @@ case "$mode" in
   test)
     build; dotnet publish tests/VelveVio.Tests.csproj -c Release -o "$B/tests" -nologo -v q -clp:ErrorsOnly
     trust; serve; prefix
-    set +e; wine "$B/tests/VelveVio.Tests.exe" "$@" -noColor | tee "$B/tests.log"; set -e
+    rm -f "$B/summary"; set +e; wine "$B/tests/VelveVio.Tests.exe" "$@" -noColor | tee "$B/tests.log"; set -e
     grep -E 'Total: [0-9]+' "$B/tests.log" | tail -1 | sed -E 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/' \
-      | { read -r total errors failed skipped || { echo "0 passed, 1 failed"; exit 1; }; echo "$((total-failed-skipped-errors)) passed, $((failed+errors)) failed"; [ "$((failed+errors))" = 0 ]; } ;;
+      | { read -r total errors failed skipped || { total=1 errors=0 failed=1 skipped=0; }; echo "$((total-failed-skipped-errors)) passed, $((failed+errors)) failed" | tee "$B/summary"; [ "$((failed+errors))" = 0 ]; } ;;
   start)
     build; trust; serve; prefix
     # The install goes where the launcher looks by default, and is started by its Windows path on C:.

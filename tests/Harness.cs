@@ -1,0 +1,89 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+namespace VelveVio.Tests;
+
+/// <summary>
+/// Drives installs made by the stand-in installer under C:\ (Wine reports Z:\ itself as a link), the
+/// launcher processes, the stand-in release service's control port and the launcher's windows.
+/// </summary>
+static class Harness
+{
+    public static readonly string Build = Environment.GetEnvironmentVariable("TELTEDOR_BUILD") ?? throw new InvalidOperationException("TELTEDOR_BUILD");
+    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    public static string Install(string variant = "2.7.0", string? root = null)
+    {
+        root ??= Path.Combine(@"C:\teltedor-tests", Guid.NewGuid().ToString("N")[..10]);
+        using var setup = Process.Start(Path.Combine(Build, "release", "installers", $"TeltedorSetup-{variant}.exe"), ["/VERYSILENT", "/DIR=" + root])!;
+        setup.WaitForExit(120_000); Assert.Equal(0, setup.ExitCode);
+        return root;
+    }
+    /// <summary>An install whose 2.7.0 has run healthy once; no launcher is left running.</summary>
+    public static string Healthy()
+    {
+        var root = Install(); using var launcher = Launch(root);
+        WaitEvent(root, "launcher_background"); Shutdown(root, launcher);
+        return root;
+    }
+    public static Process Launch(string root, params string[] args) => Start(Path.Combine(root, "Launcher", "VelveVio.exe"), args);
+    public static Process Start(string exe, params string[] args) => Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe)! })!;
+    public static int Run(string exe, params string[] args) { using var p = Start(exe, args); Assert.True(p.WaitForExit(180_000), exe + " did not end"); return p.ExitCode; }
+    public static void Shutdown(string root, Process launcher)
+    {
+        Assert.Equal(0, Run(Path.Combine(root, "Launcher", "VelveVio.exe"), "--shutdown"));
+        Assert.True(launcher.WaitForExit(60_000), "launcher did not exit");
+    }
+    public static string[] Events(string root)
+    {
+        var log = Path.Combine(root, "Logs", "bootstrap.log");
+        if (!File.Exists(log)) return [];
+        using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        return reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim().Split(' ').Last()).ToArray();
+    }
+    public static void WaitEvent(string root, string name, int count = 1, int seconds = 180)
+        => WaitFor(() => Events(root).Count(e => e == name) >= count, seconds, $"event {name} x{count}; seen: {string.Join(", ", Events(root).TakeLast(12))}");
+    public static void WaitFor(Func<bool> condition, int seconds, string what)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition()) { if (DateTime.UtcNow > until) Assert.Fail("timed out waiting for " + what); Thread.Sleep(250); }
+    }
+    public static string Control(string path, string? body = null)
+    {
+        using var response = body is null ? Http.GetAsync("http://127.0.0.1:8791/" + path).Result : Http.PostAsync("http://127.0.0.1:8791/" + path, new StringContent(body)).Result;
+        response.EnsureSuccessStatusCode(); return response.Content.ReadAsStringAsync().Result;
+    }
+    public static JsonElement Json(string path) => JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+    public static string Transaction(string root) => Directory.GetFiles(Path.Combine(root, "Updates", "Application"), "transaction.json", SearchOption.AllDirectories).OrderBy(File.GetLastWriteTimeUtc).Last();
+    public static (string? EngineStatus, HttpResponseMessage Response) Bridge(string method, string path, string? body = null, string origin = "https://studio.example")
+    {
+        var request = new HttpRequestMessage(new HttpMethod(method), "http://127.0.0.1:8788" + path);
+        request.Headers.TryAddWithoutValidation("Origin", origin);
+        if (body is not null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
+        var response = Http.Send(request); return (response.Content.ReadAsStringAsync().Result, response);
+    }
+    delegate bool EnumProc(IntPtr window, IntPtr data);
+    [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc proc, IntPtr data);
+    [DllImport("user32.dll")] static extern bool EnumChildWindows(IntPtr parent, EnumProc proc, IntPtr data);
+    [DllImport("user32.dll")] static extern int GetWindowThreadProcessId(IntPtr window, out int pid);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetWindowText(IntPtr window, StringBuilder text, int count);
+    [DllImport("user32.dll")] public static extern bool IsWindowVisible(IntPtr window);
+    [DllImport("user32.dll")] public static extern IntPtr SendMessage(IntPtr window, int message, IntPtr w, IntPtr l);
+    [DllImport("user32.dll")] public static extern bool PostMessage(IntPtr window, int message, IntPtr w, IntPtr l);
+    /// <summary>Every window of the process, top-level and child, with its text.</summary>
+    public static List<(IntPtr Window, string Text)> Windows(Process process)
+    {
+        var found = new List<(IntPtr, string)>();
+        bool Add(IntPtr w, IntPtr _) { var text = new StringBuilder(512); GetWindowText(w, text, 512); found.Add((w, text.ToString())); return true; }
+        EnumWindows((w, d) => { GetWindowThreadProcessId(w, out var pid); if (pid == process.Id) { Add(w, d); EnumChildWindows(w, Add, IntPtr.Zero); } return true; }, IntPtr.Zero);
+        return found;
+    }
+    public static IntPtr WaitWindow(Process process, string text, int seconds = 60)
+    {
+        IntPtr found = IntPtr.Zero;
+        WaitFor(() => (found = Windows(process).FirstOrDefault(w => w.Text.Contains(text)).Window) != IntPtr.Zero, seconds, $"window text '{text}'; seen: {string.Join(" | ", Windows(process).Select(w => w.Text).Where(t => t != ""))}");
+        return found;
+    }
+}
