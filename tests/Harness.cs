@@ -50,19 +50,20 @@ static class Harness
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition()) { if (DateTime.UtcNow > until) Assert.Fail("timed out waiting for " + what); Thread.Sleep(250); }
     }
-    public static string Control(string path, string? body = null)
+    public static string Control(string path, string? body = "")
     {
-        using var response = body is null ? Http.GetAsync("http://127.0.0.1:8791/" + path).Result : Http.PostAsync("http://127.0.0.1:8791/" + path, new StringContent(body)).Result;
-        response.EnsureSuccessStatusCode(); return response.Content.ReadAsStringAsync().Result;
+        using var response = Http.Send(new HttpRequestMessage(body is null ? HttpMethod.Get : HttpMethod.Post, "http://127.0.0.1:8791/" + path) { Content = new StringContent(body ?? "") });
+        response.EnsureSuccessStatusCode(); return Text(response);
     }
+    static string Text(HttpResponseMessage response) { using var reader = new StreamReader(response.Content.ReadAsStream()); return reader.ReadToEnd(); }
     public static JsonElement Json(string path) => JsonDocument.Parse(File.ReadAllText(path)).RootElement;
     public static string Transaction(string root) => Directory.GetFiles(Path.Combine(root, "Updates", "Application"), "transaction.json", SearchOption.AllDirectories).OrderBy(File.GetLastWriteTimeUtc).Last();
-    public static (string? EngineStatus, HttpResponseMessage Response) Bridge(string method, string path, string? body = null, string origin = "https://studio.example")
+    public static (string Body, HttpResponseMessage Response) Bridge(string method, string path, string? body = null, string origin = "https://studio.example")
     {
         var request = new HttpRequestMessage(new HttpMethod(method), "http://127.0.0.1:8788" + path);
         request.Headers.TryAddWithoutValidation("Origin", origin);
-        if (body is not null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
-        var response = Http.Send(request); return (response.Content.ReadAsStringAsync().Result, response);
+        if (body is not null) { request.Content = new StringContent(body, Encoding.UTF8); request.Content.Headers.ContentType = new("application/json"); }
+        var response = Http.Send(request); return (Text(response), response);
     }
     delegate bool EnumProc(IntPtr window, IntPtr data);
     [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc proc, IntPtr data);
@@ -86,4 +87,12 @@ static class Harness
         WaitFor(() => (found = Windows(process).FirstOrDefault(w => w.Text.Contains(text)).Window) != IntPtr.Zero, seconds, $"window text '{text}'; seen: {string.Join(" | ", Windows(process).Select(w => w.Text).Where(t => t != ""))}");
         return found;
     }
+}
+static class Paths
+{
+    public static string In(this string root, string relative) => Path.Combine(root, relative.Replace('/', '\\'));
+    public static string BrowserLog => "Z:" + (Environment.GetEnvironmentVariable("TELTEDOR_BROWSER_LOG") ?? "/tmp/teltedor-browser.log").Replace('/', '\\');
+    public static int BrowserOpened() => File.Exists(BrowserLog) ? File.ReadAllLines(BrowserLog).Count(l => l == "https://studio.example/") : 0;
+    public static int EnginePid(string root) => Harness.Json(root.In("Updates/engine-process.json")).GetProperty("Pid").GetInt32();
+    public static bool Alive(int pid) { try { using var p = Process.GetProcessById(pid); return !p.HasExited; } catch (ArgumentException) { return false; } }
 }

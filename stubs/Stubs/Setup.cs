@@ -17,7 +17,7 @@ static class Setup
         string? Arg(string name) => args.LastOrDefault(a => a.StartsWith(name, StringComparison.OrdinalIgnoreCase))?[name.Length..];
         var dir = Arg("/DIR="); log = Arg("/LOG=");
         if (string.IsNullOrEmpty(dir)) { Console.Error.WriteLine("setup stub: /DIR= is required"); return 2; }
-        try { Install(Path.GetFullPath(dir)); Log("done"); return 0; }
+        try { Log("setup stub: arguments " + string.Join(' ', args)); Install(Path.GetFullPath(dir)); Log("done"); return 0; }
         catch (Exception ex) { Log("failed: " + ex); Console.Error.WriteLine(ex); return 1; }
     }
 
