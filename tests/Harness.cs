@@ -65,20 +65,23 @@ static class Harness
         if (body is not null) { request.Content = new StringContent(body, Encoding.UTF8); request.Content.Headers.ContentType = new("application/json"); }
         var response = Http.Send(request); return (Text(response), response);
     }
-    delegate bool EnumProc(IntPtr window, IntPtr data);
-    [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc proc, IntPtr data);
-    [DllImport("user32.dll")] static extern bool EnumChildWindows(IntPtr parent, EnumProc proc, IntPtr data);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr FindWindowEx(IntPtr parent, IntPtr after, string? type, string? title);
     [DllImport("user32.dll")] static extern int GetWindowThreadProcessId(IntPtr window, out int pid);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetWindowText(IntPtr window, StringBuilder text, int count);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetWindowText(IntPtr window, char[] text, int count);
     [DllImport("user32.dll")] public static extern bool IsWindowVisible(IntPtr window);
     [DllImport("user32.dll")] public static extern IntPtr SendMessage(IntPtr window, int message, IntPtr w, IntPtr l);
     [DllImport("user32.dll")] public static extern bool PostMessage(IntPtr window, int message, IntPtr w, IntPtr l);
-    /// <summary>Every window of the process, top-level and child, with its text.</summary>
+    /// <summary>Every top-level window of the process and their children, with their texts.</summary>
     public static List<(IntPtr Window, string Text)> Windows(Process process)
     {
-        var found = new List<(IntPtr, string)>();
-        bool Add(IntPtr w, IntPtr _) { var text = new StringBuilder(512); GetWindowText(w, text, 512); found.Add((w, text.ToString())); return true; }
-        EnumWindows((w, d) => { GetWindowThreadProcessId(w, out var pid); if (pid == process.Id) { Add(w, d); EnumChildWindows(w, Add, IntPtr.Zero); } return true; }, IntPtr.Zero);
+        var found = new List<(IntPtr, string)>(); var text = new char[512];
+        string Text(IntPtr w) => new(text, 0, GetWindowText(w, text, text.Length));
+        for (var top = FindWindowEx(IntPtr.Zero, IntPtr.Zero, null, null); top != IntPtr.Zero; top = FindWindowEx(IntPtr.Zero, top, null, null))
+        {
+            if (GetWindowThreadProcessId(top, out var pid) == 0 || pid != process.Id) continue;
+            found.Add((top, Text(top)));
+            for (var child = FindWindowEx(top, IntPtr.Zero, null, null); child != IntPtr.Zero; child = FindWindowEx(top, child, null, null)) found.Add((child, Text(child)));
+        }
         return found;
     }
     public static IntPtr WaitWindow(Process process, string text, int seconds = 60)

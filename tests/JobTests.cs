@@ -153,15 +153,18 @@ public class JobTests : IDisposable
     [Fact]
     public void ASecondStartSignalsTheFirstAndShutdownStopsAnEngineLeftRunning()
     {
-        var root = Harness.Healthy(); var exe = root.In("Launcher/VelveVio.exe");
-        using (var first = Harness.Launch(root))
+        var root = Harness.Healthy(); var exe = root.In("Launcher/VelveVio.exe"); var opened = Paths.BrowserOpened();
+        using (var first = Harness.Launch(root, "teltedor://open"))
         {
             Harness.WaitEvent(root, "launcher_background", 2);
             Assert.Equal(0, Harness.Run(exe));
-            Harness.WaitFor(() => Harness.Windows(first).Any(w => w.Text.StartsWith("Teltedor 2.7.0") && Harness.IsWindowVisible(w.Window)), 30, "the window shown again");
+            Harness.WaitFor(() => Paths.BrowserOpened() == opened + 1, 60, "the Studio opened by the first launcher");
+            Assert.Equal(0, Harness.Run(exe, "teltedor://open"));
+            Harness.WaitEvent(root, "studio_update_gate_started", 4);
+            Assert.Equal(2, Harness.Events(root).Count(e => e == "protocol_forwarded_to_primary"));
             Harness.Shutdown(root, first);
         }
-        using (var orphaned = Harness.Launch(root)) { Harness.WaitEvent(root, "launcher_background", 3); orphaned.Kill(); orphaned.WaitForExit(); }
+        using (var orphaned = Harness.Launch(root)) { Harness.WaitEvent(root, "launcher_background", 5); orphaned.Kill(); orphaned.WaitForExit(); }
         var engine = Paths.EnginePid(root); Assert.True(Paths.Alive(engine));
         Assert.Equal(0, Harness.Run(exe, "--shutdown"));
         Assert.False(Paths.Alive(engine));
@@ -182,7 +185,7 @@ public class JobTests : IDisposable
             Harness.Shutdown(root, launcher);
         }
         using var hidden = Harness.Launch(root, "--autostart");
-        Harness.WaitEvent(root, "launcher_idle_start"); Harness.WaitEvent(root, "provisioning_ready_installed_0_reused_5", 3);
+        Harness.WaitEvent(root, "launcher_idle_start"); Harness.WaitEvent(root, "provisioning_ready_installed_0_reused_5", 2);
         Assert.DoesNotContain(Harness.Windows(hidden), w => w.Text.StartsWith("Teltedor 2.7.0") && Harness.IsWindowVisible(w.Window));
         Harness.Shutdown(root, hidden);
     }
