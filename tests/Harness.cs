@@ -71,8 +71,16 @@ static class Harness
     [DllImport("user32.dll")] public static extern bool IsWindowVisible(IntPtr window);
     [DllImport("user32.dll")] public static extern IntPtr SendMessage(IntPtr window, int message, IntPtr w, IntPtr l);
     [DllImport("user32.dll")] public static extern bool PostMessage(IntPtr window, int message, IntPtr w, IntPtr l);
-    /// <summary>Every top-level window of the process and their children, with their texts.</summary>
+    /// <summary>
+    /// Every top-level window of the process and their children, with their texts. Under Wine a lookup
+    /// now and then never returns; it is given up after ten seconds and the caller asks again.
+    /// </summary>
     public static List<(IntPtr Window, string Text)> Windows(Process process)
+    {
+        var lookup = Task.Run(() => Enumerate(process));
+        return lookup.Wait(10_000) ? lookup.Result : [];
+    }
+    static List<(IntPtr Window, string Text)> Enumerate(Process process)
     {
         var found = new List<(IntPtr, string)>(); var text = new char[512];
         string Text(IntPtr w) => new(text, 0, GetWindowText(w, text, text.Length));

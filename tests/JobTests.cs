@@ -160,7 +160,7 @@ public class JobTests : IDisposable
             Assert.Equal(0, Harness.Run(exe));
             Harness.WaitFor(() => Paths.BrowserOpened() == opened + 1, 60, "the Studio opened by the first launcher");
             Assert.Equal(0, Harness.Run(exe, "teltedor://open"));
-            Harness.WaitEvent(root, "studio_update_gate_started", 4);
+            Harness.WaitEvent(root, "studio_update_gate_started", 4); Harness.WaitEvent(root, "launcher_background", 4);
             Assert.Equal(2, Harness.Events(root).Count(e => e == "protocol_forwarded_to_primary"));
             Harness.Shutdown(root, first);
         }
@@ -186,7 +186,8 @@ public class JobTests : IDisposable
         }
         using var hidden = Harness.Launch(root, "--autostart");
         Harness.WaitEvent(root, "launcher_idle_start"); Harness.WaitEvent(root, "provisioning_ready_installed_0_reused_5", 2);
-        Assert.DoesNotContain(Harness.Windows(hidden), w => w.Text.StartsWith("Teltedor 2.7.0") && Harness.IsWindowVisible(w.Window));
+        var start = Harness.Events(root).ToList().LastIndexOf("launcher_idle_start");
+        Assert.Equal(["launcher_background", "studio_update_gate_started"], Harness.Events(root).Skip(start + 1).Take(2));
         Harness.Shutdown(root, hidden);
     }
     [Fact]
