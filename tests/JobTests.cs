@@ -221,23 +221,41 @@ public class JobTests : IDisposable
         Assert.Equal("{\"error\":\"ENGINE_NOT_READY\"}", Harness.Bridge("POST", "/bridge/pair", "{\"request_id\":\"r5\"}").Body);
         Harness.Shutdown(root, launcher);
     }
+    /// <summary>The tray icon's window takes WM_USER + 1024 with the mouse message; the menu then takes keys.</summary>
+    static void Tray(Process launcher, int mouse, int key = 0)
+    {
+        foreach (var window in Harness.Windows(launcher)) Harness.PostMessage(window.Window, 0x0800, 0, mouse);
+        if (key == 0) return;
+        IntPtr menu = IntPtr.Zero;
+        Harness.WaitFor(() => (menu = Harness.Windows(launcher).FirstOrDefault(w => w.Text == "" && Harness.IsWindowVisible(w.Window)).Window) != IntPtr.Zero, 30, "the tray menu");
+        Harness.PostMessage(menu, 0x0100, key, 0); Harness.PostMessage(menu, 0x0100, 0x0D, 0);
+    }
     [Fact]
-    public void AnEngineThatDiesBringsBackTheFailureViewWhoseButtonsRetryAndClose()
+    public void TrayItemsAndTheFailureViewButtonsDoWhatTheySayAndADeadEngineIsNoticed()
     {
         var root = Harness.Healthy(); var opened = Paths.BrowserOpened();
-        using var launcher = Harness.Launch(root, "teltedor://open");
-        Harness.WaitEvent(root, "launcher_background", 2);
-        foreach (var window in Harness.Windows(launcher)) Harness.PostMessage(window.Window, 0x0800, 0, 0x0203);
-        Harness.WaitFor(() => Paths.BrowserOpened() == opened + 1, 60, "the Studio from a tray double-click");
-        Harness.WaitEvent(root, "launcher_background", 3);
+        using (var launcher = Harness.Launch(root, "teltedor://open"))
+        {
+            Harness.WaitEvent(root, "launcher_background", 2);
+            Tray(launcher, 0x0203);
+            Harness.WaitFor(() => Paths.BrowserOpened() == opened + 1, 60, "the Studio from a double-click");
+            Harness.WaitEvent(root, "launcher_background", 3);
+            Tray(launcher, 0x0205, 0x28);
+            Harness.WaitFor(() => Paths.BrowserOpened() == opened + 2, 60, "the Studio from Apri Studio");
+            Harness.WaitEvent(root, "launcher_background", 4);
+            using (var engine = Process.GetProcessById(Paths.EnginePid(root))) engine.Kill();
+            Harness.WaitWindow(launcher, "Non siamo riusciti ad avviare Teltedor.", 30);
+            Harness.SendMessage(Harness.WaitWindow(launcher, "Riprova"), 0x00F5, 0, 0);
+            Harness.WaitEvent(root, "launcher_background", 5);
+            Tray(launcher, 0x0205, 0x26);
+            Assert.True(launcher.WaitForExit(60_000), "Esci da Teltedor");
+        }
+        using var again = Harness.Launch(root, "teltedor://open");
+        Harness.WaitEvent(root, "launcher_background", 6);
         using (var engine = Process.GetProcessById(Paths.EnginePid(root))) engine.Kill();
-        Harness.WaitWindow(launcher, "Non siamo riusciti ad avviare Teltedor.", 30);
-        Harness.SendMessage(Harness.WaitWindow(launcher, "Riprova"), 0x00F5, 0, 0);
-        Harness.WaitEvent(root, "launcher_background", 4);
-        using (var engine = Process.GetProcessById(Paths.EnginePid(root))) engine.Kill();
-        Harness.WaitWindow(launcher, "Non siamo riusciti ad avviare Teltedor.", 30);
-        Harness.SendMessage(Harness.WaitWindow(launcher, "Chiudi"), 0x00F5, 0, 0);
-        Assert.True(launcher.WaitForExit(60_000));
+        Harness.WaitWindow(again, "Non siamo riusciti ad avviare Teltedor.", 30);
+        Harness.SendMessage(Harness.WaitWindow(again, "Chiudi"), 0x00F5, 0, 0);
+        Assert.True(again.WaitForExit(60_000), "Chiudi");
     }
     [Fact]
     public void UninstallCleanupRemovesComponentsByReceiptButKeepsAModifiedInstall()
