@@ -35,11 +35,11 @@ serve() {
     python3 stubs/release_service.py serve "$B" 2>"$B/release-service.log" & SERVICE=$!
     for _ in $(seq 50); do curl -s -o /dev/null http://127.0.0.1:8791/offer && break; sleep 0.2; done
   fi
-  curl -s -X POST -d 2.7.0 http://127.0.0.1:8791/offer >/dev/null
 }
 prefix() {
   wineserver -k 2>/dev/null || true
-  [ -f "$WINEPREFIX/system.reg" ] || wineboot -i >/dev/null 2>&1
+  # A new prefix skips the Mono and Gecko installers, which nothing here uses.
+  [ -f "$WINEPREFIX/system.reg" ] || WINEDLLOVERRIDES="mscoree,mshtml=" wineboot -i >/dev/null 2>&1
   # The browser stand-in: Wine's winebrowser hands a URL opened through the shell to this script.
   wine reg add 'HKCU\Software\Wine\WineBrowser' /v Browsers /d "$PWD/stubs/browser.sh" /f >/dev/null 2>&1
   # Wine has no Segoe UI or Microsoft Sans Serif, the window's fonts: the system's Liberation Sans stands in.
