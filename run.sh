@@ -37,7 +37,6 @@ serve() {
   fi
 }
 prefix() {
-  wineserver -k 2>/dev/null || true
   # A new prefix skips the Mono and Gecko installers, which nothing here uses.
   [ -f "$WINEPREFIX/system.reg" ] || WINEDLLOVERRIDES="mscoree,mshtml=" wineboot -i >/dev/null 2>&1
   # The browser stand-in: Wine's winebrowser hands a URL opened through the shell to this script.
@@ -47,12 +46,13 @@ prefix() {
 }
 
 SERVICE=
-trap '[ -z "$SERVICE" ] || kill $SERVICE 2>/dev/null; wineserver -k 2>/dev/null || true' EXIT
+trap '[ -z "$SERVICE" ] || kill $SERVICE 2>/dev/null' EXIT
 case "$mode" in
   test)
     build; dotnet publish tests/VelveVio.Tests.csproj -c Release -o "$B/tests" -nologo -v q -clp:ErrorsOnly
-    trust; serve; prefix
-    rm -f "$B/summary"; set +e; wine "$B/tests/VelveVio.Tests.exe" "$@" -noColor | tee "$B/tests.log"; set -e
+    # The tests start from a Wine of their own, on this run's display, and leave none behind.
+    wineserver -k 2>/dev/null || true; trust; serve; prefix
+    rm -f "$B/summary"; set +e; wine "$B/tests/VelveVio.Tests.exe" "$@" -noColor | tee "$B/tests.log"; wineserver -k 2>/dev/null; set -e
     grep -E 'Total: [0-9]+' "$B/tests.log" | tail -1 | sed -E 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/' \
       | { read -r total errors failed skipped || { total=1 errors=0 failed=1 skipped=0; }; echo "$((total-failed-skipped-errors)) passed, $((failed+errors)) failed" | tee "$B/summary"; [ "$((failed+errors))" = 0 ]; } ;;
   start)
