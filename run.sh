@@ -52,7 +52,9 @@ case "$mode" in
     build; dotnet publish tests/VelveVio.Tests.csproj -c Release -o "$B/tests" -nologo -v q -clp:ErrorsOnly
     # The tests start from a Wine of their own, on this run's display, and leave none behind.
     wineserver -k 2>/dev/null || true; trust; serve; prefix
-    rm -f "$B/summary"; set +e; wine "$B/tests/VelveVio.Tests.exe" "$@" -noColor | tee "$B/tests.log"; wineserver -k 2>/dev/null; set -e
+    # The log goes to a file, not a pipe: a launcher that a failed test leaves running would hold a pipe
+    # open. The tests get an hour at most; then Wine is stopped with whatever they left.
+    rm -f "$B/summary"; set +e; timeout -k 30 3600 wine "$B/tests/VelveVio.Tests.exe" "$@" -noColor >"$B/tests.log" 2>&1; wineserver -k 2>/dev/null; set -e; cat "$B/tests.log"
     grep -E 'Total: [0-9]+' "$B/tests.log" | tail -1 | sed -E 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/' \
       | { read -r total errors failed skipped || { total=1 errors=0 failed=1 skipped=0; }; echo "$((total-failed-skipped-errors)) passed, $((failed+errors)) failed" | tee "$B/summary"; [ "$((failed+errors))" = 0 ]; } ;;
   start)
