@@ -104,6 +104,7 @@ public class JobTests : IDisposable
             Harness.WaitEvent(root, "rollback_completed");
             Assert.Equal("rolled_back", Harness.Json(Harness.Transaction(root)).GetProperty("Status").GetString());
             Assert.Equal("2.7.0", FileVersionInfo.GetVersionInfo(root.In("Launcher/VelveVio.exe")).ProductVersion?.Split('+')[0]);
+            Harness.WaitEvent(root, "launcher_background", 2);
             using var restored = Process.GetProcessesByName("VelveVio").Single(p => p.MainModule?.FileName == root.In("Launcher/VelveVio.exe"));
             Harness.WaitWindow(restored, "L'aggiornamento non è riuscito. Teltedor è stato ripristinato alla versione precedente.");
             Harness.Shutdown(root, restored);
@@ -124,15 +125,16 @@ public class JobTests : IDisposable
         Assert.Equal(0, Harness.Run(recovery, "--rollback"));
         Harness.WaitEvent(root, "rollback_completed");
         Assert.Equal("2.7.0", FileVersionInfo.GetVersionInfo(launcher).ProductVersion?.Split('+')[0]);
-        Harness.WaitEvent(root, "launcher_background", 3);
+        // A restored launcher with no Studio to open starts in the tray and goes back there once ready.
+        Harness.WaitEvent(root, "launcher_background", 4);
         Assert.Equal(0, Harness.Run(launcher, "--shutdown")); Harness.WaitFor(() => Process.GetProcessesByName("VelveVio").Length == 0, 60, "launcher exit");
         Assert.Equal(0, Harness.Run(recovery));
-        Harness.WaitEvent(root, "launcher_background", 4);
+        Harness.WaitEvent(root, "launcher_background", 5);
         Assert.Equal(0, Harness.Run(launcher, "--shutdown")); Harness.WaitFor(() => Process.GetProcessesByName("VelveVio").Length == 0, 60, "launcher exit");
         File.AppendAllText(launcher, "tampered");
         Assert.Equal(0, Harness.Run(recovery, "teltedor://open"));
         Harness.WaitEvent(root, "rollback_completed", 2);
-        Harness.WaitEvent(root, "launcher_background", 5);
+        Harness.WaitEvent(root, "launcher_background", 7);
         Assert.Equal(0, Harness.Run(launcher, "--shutdown"));
         Assert.Equal(2, Harness.Run(recovery, "--bogus"));
     }
