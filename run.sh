@@ -9,6 +9,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 B=$PWD/build
 export WINEDEBUG=-all WINEPREFIX=${WINEPREFIX:-$B/wine} DOTNET_CLI_TELEMETRY_OPTOUT=1 TELTEDOR_BROWSER_LOG=$B/browser.log TELTEDOR_BUILD=Z:${B//\//\\}
+# .NET's W^X double mapping of code memory breaks under Wine (Internal CLR error in a finalizer): every .NET process here runs without it.
+export DOTNET_EnableWriteXorExecute=0
 mode=${1:-start}; shift || true
 # Every Wine process of a run shares one display: Wine's desktop keeps the display of the first one.
 [ -n "${DISPLAY:-}" ] || exec xvfb-run -a -s '-screen 0 1280x1024x24' "$0" "$mode" "$@"

@@ -48,7 +48,7 @@ internal sealed class EngineHost(string root)
     public void StopOwned()
     {
         using(var p=Owned())if(p is not null){try{p.Kill(true);}catch(InvalidOperationException){}p.WaitForExit(10000);}
-        File.Delete(Identity);
+        if(File.Exists(Identity))File.Delete(Identity);
     }
     /// <summary>
     /// The engine must answer on its port as the given process. With wait set, it is asked again until

@@ -262,6 +262,9 @@ public class JobTests : IDisposable
     [Fact]
     public void UninstallCleanupRemovesComponentsByReceiptButKeepsAModifiedInstall()
     {
+        var fresh = Harness.Install(); var freshExe = fresh.In("Launcher/VelveVio.exe");
+        Assert.Equal((0, 0), (Harness.Run(freshExe, "--shutdown"), Harness.Run(freshExe, "--uninstall-cleanup")));
+        foreach (var gone in new[] { "Updates", "Logs" }) Assert.False(Path.Exists(fresh.In(gone)), gone);
         var root = Harness.Healthy(); var exe = root.In("Launcher/VelveVio.exe"); var llama = root.In("Components/Llama/b11040/llama-server.exe");
         var original = File.ReadAllBytes(llama); File.AppendAllText(llama, "mine");
         Assert.Equal(1, Harness.Run(exe, "--uninstall-cleanup"));
