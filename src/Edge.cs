@@ -146,6 +146,9 @@ internal static class WindowsIntegration
                         throw new IOException("File installato modificato: disinstallazione interrotta.");
                 }
             }
+            // A source that never downloaded leaves no Downloads or Cache folder; File.Delete
+            // needs the folder, and EmptyDirectories removes both again below.
+            foreach (var folder in new[] { "Updates/Downloads", "Updates/Cache" }) Directory.CreateDirectory(Storage.Under(root, folder));
             foreach (var artifact in release.Artifacts)
             {
                 var target = Storage.Under(root, artifact.Target);

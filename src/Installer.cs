@@ -150,8 +150,8 @@ internal sealed class Installer
     internal async Task<bool> Valid(string dir, Artifact a, CancellationToken ct, bool preservePythonCache = false)
     {
         var r = Storage.Read<Receipt>(Path.Combine(dir, ".teltedor-component.json")); if (r is null || r.Hash != a.Hash || r.Files.Count == 0) return false;
-        foreach (var entry in r.Files) { var path = Storage.Under(dir, entry.Key); if (!File.Exists(path) || await Storage.Hash(path, Bytes, ct) != entry.Value) return false; }
         if (preservePythonCache && a.Name == "python") await PreservePythonCache(dir, r, ct);
+        foreach (var entry in r.Files) { var path = Storage.Under(dir, entry.Key); if (!File.Exists(path) || await Storage.Hash(path, Bytes, ct) != entry.Value) return false; }
         // The extra 1 is the receipt file itself; any other unlisted file makes the component
         // invalid.
         return Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Count() == r.Files.Count + 1;

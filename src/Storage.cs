@@ -18,7 +18,10 @@ internal static class Storage
         if(full!=baseDir&&!full.StartsWith(baseDir+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Percorso fuori dall'installazione.");
         return full;
     }
-    public static T? Read<T>(string path)=>File.Exists(path)?JsonSerializer.Deserialize<T>(File.ReadAllBytes(path),Json):default;
+    /// <summary>
+    /// Reads share delete, so another process's Write can replace the file while it is being read.
+    /// </summary>
+    public static T? Read<T>(string path){if(!File.Exists(path))return default;using var file=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);return JsonSerializer.Deserialize<T>(file,Json);}
     public static void Atomic<T>(string path,T value)=>Write(path,JsonSerializer.SerializeToUtf8Bytes(value,Json));
     public static void AtomicText(string path,string text)=>Write(path,new UTF8Encoding(false).GetBytes(text));
     /// <summary>

@@ -199,7 +199,7 @@ internal sealed class PresenceBridge : IDisposable
                     }catch(Exception ex) when(ex is not OperationCanceledException){
                         // Only listed error codes are echoed to the page; any other exception
                         // message is replaced by DEVICE_REQUEST_FAILED.
-                        body=JsonSerializer.Serialize(new{error=ex.Message is "ENGINE_NOT_READY" or "ACCOUNT_MISMATCH" or "DEVICE_LOCAL_SYNC_FAILED" or "PAIRING_EXPIRED" or "DEVICE_LIMIT_REACHED" or "DEVICE_LIMIT_EXCEEDED" or "SUBSCRIPTION_REQUIRED" or "DEVICE_CREDENTIAL_CHANGED" or "TRANSFER_RETRY" ? ex.Message : "DEVICE_REQUEST_FAILED"});
+                        body=JsonSerializer.Serialize(new{error=ex.Message is "ENGINE_NOT_READY" or "ACCOUNT_MISMATCH" or "DEVICE_LOCAL_SYNC_FAILED" or "PAIRING_EXPIRED" or "DEVICE_LIMIT_REACHED" or "DEVICE_LIMIT_EXCEEDED" or "SUBSCRIPTION_REQUIRED" or "DEVICE_CREDENTIAL_CHANGED" or "TRANSFER_RETRY" or "STUDIO_HANDOFF_RETRY" ? ex.Message : "DEVICE_REQUEST_FAILED"});
                         status=409;Diagnostics.Event(root,"device_request_rejected");
                     }
                 }

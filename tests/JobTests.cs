@@ -61,11 +61,15 @@ public class JobTests : IDisposable
     {
         var root = Harness.Healthy(); var readme = root.In("Components/Models/1/models/README.txt"); var original = File.ReadAllText(readme);
         File.WriteAllText(readme, "changed"); Harness.Control("log/clear");
+        // A runtime that has run holds bytecode beside its sources; a broken runtime file is still repaired.
+        var os = root.In("Versions/2.7.0/Runtime/Lib/os.py"); var pyc = root.In("Versions/2.7.0/Runtime/Lib/__pycache__/os.cpython-312.pyc");
+        Directory.CreateDirectory(Path.GetDirectoryName(pyc)!); File.WriteAllText(pyc, "bytecode"); File.AppendAllText(os, "x");
         using (var launcher = Harness.Launch(root))
         {
             Harness.WaitEvent(root, "launcher_background", 2);
             Assert.Equal(original, File.ReadAllText(readme));
-            Assert.Equal(["/releases/staging/components/models-1.zip"], Harness.Control("log", null).Split('\n', StringSplitOptions.RemoveEmptyEntries).Where(l => l.Contains("/components/")));
+            Assert.False(File.ReadAllText(os).EndsWith('x') || File.Exists(pyc));
+            Assert.Equal(["/releases/staging/components/python-3.12.zip", "/releases/staging/components/models-1.zip"], Harness.Control("log", null).Split('\n', StringSplitOptions.RemoveEmptyEntries).Where(l => l.Contains("/components/")));
             Harness.Shutdown(root, launcher);
         }
         File.WriteAllText(root.In("Components/FFmpeg/8.1/notes.txt"), "mine"); File.AppendAllText(root.In("Components/FFmpeg/8.1/bin/ffmpeg.exe"), "x");
@@ -262,9 +266,14 @@ public class JobTests : IDisposable
     [Fact]
     public void UninstallCleanupRemovesComponentsByReceiptButKeepsAModifiedInstall()
     {
-        var fresh = Harness.Install(); var freshExe = fresh.In("Launcher/VelveVio.exe");
-        Assert.Equal((0, 0), (Harness.Run(freshExe, "--shutdown"), Harness.Run(freshExe, "--uninstall-cleanup")));
-        foreach (var gone in new[] { "Updates", "Logs" }) Assert.False(Path.Exists(fresh.In(gone)), gone);
+        foreach (var local in new[] { false, true })
+        {
+            var fresh = Harness.Install(); var freshExe = fresh.In("Launcher/VelveVio.exe");
+            // A local source folder that holds the component manifest; nothing was ever downloaded from it.
+            if (local) { Directory.CreateDirectory(fresh.In("Source")); File.Copy(Path.Combine(Harness.Build, "release", "components.json"), fresh.In("Source/manifest.json")); File.WriteAllText(fresh.In("Launcher/setup-installation.json"), JsonSerializer.Serialize(new { Mode = "local", Path = fresh.In("Source") })); }
+            Assert.Equal((0, 0), (Harness.Run(freshExe, "--shutdown"), Harness.Run(freshExe, "--uninstall-cleanup")));
+            foreach (var gone in new[] { "Updates", "Logs" }) Assert.False(Path.Exists(fresh.In(gone)), gone);
+        }
         var root = Harness.Healthy(); var exe = root.In("Launcher/VelveVio.exe"); var llama = root.In("Components/Llama/b11040/llama-server.exe");
         var original = File.ReadAllBytes(llama); File.AppendAllText(llama, "mine");
         Assert.Equal(1, Harness.Run(exe, "--uninstall-cleanup"));
