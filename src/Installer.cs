@@ -76,7 +76,7 @@ internal sealed class Installer
                         await artifactSource!.Acquire(a, zip, Bytes, ct);
                         Report("verifying", "Verifica componenti...");
                         if (new FileInfo(zip).Length != a.Size || await Storage.Hash(zip, Bytes, ct) != a.Hash) throw new InvalidDataException("SHA-256 o dimensione non validi: " + a.Name);
-                        Diagnostics.Event(root, "artifact_valid_" + a.Name); Report("extracting", a.Name == "engine" ? "Installazione componenti..." : "Installazione componenti...");
+                        Diagnostics.Event(root, "artifact_valid_" + a.Name); Report("extracting", "Installazione componenti...");
                         await Extract(zip, dest, a, id, ct); Installed++; await Fault("extracting", ct);
                     }
                 }

@@ -10,11 +10,11 @@ namespace VelveVio;
 /// </summary>
 internal static class ReleaseSafety
 {
-    static string Path(string root)=>ApplicationUpdate.P(root,"safety.json");
+    static string SafetyFile(string root)=>ApplicationUpdate.P(root,"safety.json");
     static string Snapshot(string root,string key)=>ApplicationUpdate.P(root,"Snapshots/"+key);
     static string Pinned(string root,string sha256)=>ApplicationUpdate.P(root,"Components/"+sha256+".json");
-    public static SafetyState State(string root)=>Storage.Read<SafetyState>(Path(root))??new SafetyState();
-    public static void Save(string root,SafetyState state)=>Storage.Atomic(Path(root),state);
+    public static SafetyState State(string root)=>Storage.Read<SafetyState>(SafetyFile(root))??new SafetyState();
+    public static void Save(string root,SafetyState state)=>Storage.Atomic(SafetyFile(root),state);
     /// <summary>
     /// The snapshot is written first (once per build), then the caller's check runs, and only then is
     /// the healthy state committed.
@@ -24,12 +24,12 @@ internal static class ReleaseSafety
         var snapshot=Snapshot(root,identity.Key);
         if(!File.Exists(Storage.Under(snapshot,"inventory.json")))
         {
-            Storage.DeleteTree(root,System.IO.Path.GetRelativePath(root,snapshot));var files=new Dictionary<string,string>();
+            Storage.DeleteTree(root,Path.GetRelativePath(root,snapshot));var files=new Dictionary<string,string>();
             foreach(var folder in await Folders(root,identity,ct))
                 foreach(var file in Directory.EnumerateFiles(Storage.Under(root,folder),"*",SearchOption.AllDirectories))
                 {
-                    Storage.CheckLinks(file);var relative=System.IO.Path.GetRelativePath(root,file).Replace('\\','/');var copy=Storage.Under(snapshot,"files/"+relative);
-                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(copy)!);File.Copy(file,copy);files[relative]=await Storage.Hash(copy,null,ct);
+                    Storage.CheckLinks(file);var relative=Path.GetRelativePath(root,file).Replace('\\','/');var copy=Storage.Under(snapshot,"files/"+relative);
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy)!);File.Copy(file,copy);files[relative]=await Storage.Hash(copy,null,ct);
                 }
             Storage.Atomic(Storage.Under(snapshot,"inventory.json"),new SnapshotInventory(identity.Version,identity.LauncherHash,files,DateTimeOffset.UtcNow));
         }
@@ -76,7 +76,7 @@ internal static class ReleaseSafety
         foreach(var folder in await Folders(root,identity,default))await RetryFileOperation(()=>Storage.DeleteTree(root,folder));
         foreach(var file in files.Keys)
         {
-            var target=Storage.Under(root,file);Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
+            var target=Storage.Under(root,file);Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             await RetryFileOperation(()=>File.Copy(Storage.Under(snapshot,"files/"+file),target,true));
         }
         Diagnostics.Event(root,"snapshot_restored_"+identity.Version);
@@ -89,8 +89,8 @@ internal static class ReleaseSafety
         var state=State(root);var folder=ApplicationUpdate.P(root,"Snapshots");
         if(Directory.Exists(folder))foreach(var snapshot in Directory.GetDirectories(folder))
         {
-            ct.ThrowIfCancellationRequested();var key=System.IO.Path.GetFileName(snapshot);
-            if(key!=state.LastKnownGoodKey&&key!=state.PreviousKey)Storage.DeleteTree(root,System.IO.Path.GetRelativePath(root,snapshot));
+            ct.ThrowIfCancellationRequested();var key=Path.GetFileName(snapshot);
+            if(key!=state.LastKnownGoodKey&&key!=state.PreviousKey)Storage.DeleteTree(root,Path.GetRelativePath(root,snapshot));
         }
         return Task.CompletedTask;
     }

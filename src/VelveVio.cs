@@ -280,15 +280,15 @@ static class Program
         // The instance name comes from the hash of the real, upper-cased install path, so each
         // install has its own mutex and events and different spellings of one path share them.
         var identity=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Storage.RealPath(root).ToUpperInvariant())));
-        var globalName="Local\\VelveVio-"+identity;
-        using var instance=new Mutex(true,globalName,out var first);
-        using var openEvent=new EventWaitHandle(false,EventResetMode.AutoReset,globalName+"-open");
-        using var studioEvent=new EventWaitHandle(false,EventResetMode.AutoReset,globalName+"-studio");
-        using var shutdownEvent=new EventWaitHandle(false,EventResetMode.AutoReset,globalName+"-shutdown");
+        var instanceName="Local\\VelveVio-"+identity;
+        using var instance=new Mutex(true,instanceName,out var first);
+        using var openEvent=new EventWaitHandle(false,EventResetMode.AutoReset,instanceName+"-open");
+        using var studioEvent=new EventWaitHandle(false,EventResetMode.AutoReset,instanceName+"-studio");
+        using var shutdownEvent=new EventWaitHandle(false,EventResetMode.AutoReset,instanceName+"-shutdown");
         // A second instance only signals the first: shutdown ends it, uninstall returns 3 because
         // cleanup needs the primary gone, and autostart sends nothing.
         if(!first){Diagnostics.Event(root,"existing_instance");if(shutdown){shutdownEvent.Set();return 0;}if(uninstall||bootstrap)return 3;if(!idle)(studioRequest?studioEvent:openEvent).Set();if(!idle)Diagnostics.Event(root,"protocol_forwarded_to_primary");return 0;}
-        using var operation=new Mutex(false,"Local\\Teltedor-Phase3A-Application");
+        using var operation=new Mutex(false,WindowsIntegration.AppMutex);
         try{
             if(shutdown){new EngineHost(root).StopOwned();return 0;}
             if(uninstall){
