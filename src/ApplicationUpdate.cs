@@ -563,8 +563,9 @@ internal static class ApplicationUpdate
         // The worker is copied from Recovery, so recovery does not depend on the Launcher being
         // intact.
         await PrepareWorker(root,id,Storage.Under(root,"Recovery"),ct);
-        // Tool Previous/Current keep the exact immutable pair. The worker snapshot separately pins the
-        // Recovery image being selected, so another Tool cannot make verification fail on a later read.
+        // The safety state's previous and current keys keep the exact immutable pair. The worker copy
+        // separately pins the Recovery image being selected, so a later change to Recovery cannot make
+        // verification fail on a later read.
         // A bad current target must not consume another independent Studio/Open recovery.
         if(previous&&File.Exists(P(root,"seen.json")))
         {

@@ -21,8 +21,8 @@ internal sealed class EngineHost(string root)
         // An engine this root already owns is reused instead of a second one competing for the port.
         using(var running=Owned())if(running is not null){await Health(running,ct);return;}
         var logs=Storage.Under(root,"Logs");Directory.CreateDirectory(logs);
-        var start=new ProcessStartInfo(Storage.Under(root,"Versions/2.7.0/Runtime/python.exe")){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,WorkingDirectory=Storage.Under(root,"Versions/2.7.0/Engine"),
-            ArgumentList={Storage.Under(root,"Versions/2.7.0/Engine/teltedor_engine.py"),"--port",Port.ToString()}};
+        var start=new ProcessStartInfo(Storage.Under(root,$"Versions/{Release.Version}/Runtime/python.exe")){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,WorkingDirectory=Storage.Under(root,$"Versions/{Release.Version}/Engine"),
+            ArgumentList={Storage.Under(root,$"Versions/{Release.Version}/Engine/teltedor_engine.py"),"--port",Port.ToString()}};
         var process=Process.Start(start)??throw new IOException("Avvio engine fallito.");
         Pump(process.StandardOutput,Path.Combine(logs,"engine.stdout.log"));Pump(process.StandardError,Path.Combine(logs,"engine.stderr.log"));
         Storage.Atomic(Identity,new EngineIdentity(process.Id,process.StartTime.ToUniversalTime().Ticks));

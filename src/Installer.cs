@@ -101,7 +101,7 @@ internal sealed class Installer
                 InstallLauncher();
                 // state.json carries this transaction id; Recover treats a matching id as proof
                 // the commit finished and cleans up instead of rolling back.
-                Storage.AtomicText(P("Updates/manifest.json"), release.Raw); Storage.Atomic(P("Updates/state.json"), new InstallState("2.7.0", "ready", DateTimeOffset.UtcNow, id, release.Artifacts.ToDictionary(a => a.Name, a => a.Version)));
+                Storage.AtomicText(P("Updates/manifest.json"), release.Raw); Storage.Atomic(P("Updates/state.json"), new InstallState(Release.Version, "ready", DateTimeOffset.UtcNow, id, release.Artifacts.ToDictionary(a => a.Name, a => a.Version)));
                 // committed is set only after state.json is written, so a failure before this
                 // point still rolls back in the catch block.
                 committed = true; CleanupTransaction();

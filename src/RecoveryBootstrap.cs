@@ -23,18 +23,17 @@ if(ApplicationUpdate.DeferToWorker(root,studio))return 0;
 var id=ApplicationUpdate.PrepareRecovery(root,studio);
 if(id is not null){await ApplicationUpdate.StartWorker(root,id);return 0;}
 if(manual){await ApplicationUpdate.StartWorker(root,await ApplicationUpdate.ManualRecovery(root,studio));return 0;}
-var exe=Storage.Under(root,"Launcher/VelveVio.exe");int state=0;
+var exe=Storage.Under(root,"Launcher/VelveVio.exe");var failed=false;
 // If the installed launcher fails identity verification, that launcher is not started and a manual
 // recovery runs in its place.
-try{await BuildIdentity.Load(Storage.Under(root,"Launcher"),config).Verify(exe);}catch(Exception){state=1;}
-if(state==1){await ApplicationUpdate.StartWorker(root,await ApplicationUpdate.ManualRecovery(root,studio,false));return 0;}
+try{await BuildIdentity.Load(Storage.Under(root,"Launcher"),config).Verify(exe);}catch(Exception){failed=true;}
+if(failed){await ApplicationUpdate.StartWorker(root,await ApplicationUpdate.ManualRecovery(root,studio,false));return 0;}
 var start=new ProcessStartInfo(exe){UseShellExecute=false,CreateNoWindow=true,WorkingDirectory=root};
 if(studio)start.ArgumentList.Add("teltedor://studio?portal=https%3A%2F%2Fportal.example");else foreach(var a in args)start.ArgumentList.Add(a);
-state=0;
 // If the process cannot start with a Win32 error, a manual recovery runs. A null process throws
 // IOException instead and goes to the general failure dialog.
-try{using var p=Process.Start(start)??throw new IOException("Impossibile avviare Teltedor.");}catch(System.ComponentModel.Win32Exception){state=1;}
-if(state==1)await ApplicationUpdate.StartWorker(root,await ApplicationUpdate.ManualRecovery(root,studio,false));
+try{using var p=Process.Start(start)??throw new IOException("Impossibile avviare Teltedor.");}catch(System.ComponentModel.Win32Exception){failed=true;}
+if(failed)await ApplicationUpdate.StartWorker(root,await ApplicationUpdate.ManualRecovery(root,studio,false));
 return 0;
 }catch(ArgumentException){Diagnostics.Event(root,"protocol_rejected");return 2;}
 catch(Exception ex){Diagnostics.Event(root,"recovery_dispatch_failed_"+ex.GetType().Name);System.Windows.Forms.MessageBox.Show("Impossibile completare il ripristino. La versione precedente e i dati personali sono conservati. Riprova più tardi.","Teltedor");return 1;}
